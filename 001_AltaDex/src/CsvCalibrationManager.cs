@@ -65,32 +65,32 @@ namespace AltaDex
         {
             // Type codes are matched case-insensitively, and any unknown code falls back to I16.
             stringValType = stringValType.ToLower();
-            ModbusRegisterInfo.ModbusDataValueType modValType = ModbusRegisterInfo.ModbusDataValueType.I16;
+            ModbusRegisterInfo.ModbusDataValueType modValType = ModbusRegisterInfo.ModbusDataValueType.Int16;
             switch (stringValType)
             {
                 case "f32":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.Float32;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.SingleFloat;
                     break;
                 case "f32s":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.Float32_SWAPED;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.SingleFloatSwapped;
                     break;
                 case "i16":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.I16;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.Int16;
                     break;
                 case "u16":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.U16;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.UInt16;
                     break;
                 case "i32":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.I32;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.Int32;
                     break;
                 case "i32s":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.I32_SWAPED;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.Int32Swapped;
                     break;
                 case "u32":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.U32;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.UInt32;
                     break;
                 case "u32s":
-                    modValType = ModbusRegisterInfo.ModbusDataValueType.U32_SWAPED;
+                    modValType = ModbusRegisterInfo.ModbusDataValueType.UInt32Swapped;
                     break;
             }
             return modValType;

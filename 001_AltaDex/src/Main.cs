@@ -29,12 +29,12 @@ namespace AltaDex
             // The three identity registers are added first, at indexes 0, 1 and 2, and
             // timUpdate_Tick reads them by those indexes. Registers added before them would shift
             // the indexes.
-            _commService.addModbusRTUReadRegister("Hardware No.", devAddress, 0, ModbusRegisterInfo.ModbusRegisterType.Holding, ModbusRegisterInfo.ModbusDataValueType.ASCII, 
-                                                  20, 1, 0,0,0);
-            _commService.addModbusRTUReadRegister("Firmware No.", devAddress,1, ModbusRegisterInfo.ModbusRegisterType.Holding, ModbusRegisterInfo.ModbusDataValueType.ASCII, 
-                                                  20, 1, 0,0,0);
-            _commService.addModbusRTUReadRegister("Serial No.", devAddress,2, ModbusRegisterInfo.ModbusRegisterType.Holding, ModbusRegisterInfo.ModbusDataValueType.ASCII2, 
-                                                  20, 2, 0,0,0);
+            _commService.addModbusRTUReadRegister("Hardware No.", devAddress, 0, ModbusRegisterInfo.ModbusRegisterType.HoldingRegister, ModbusRegisterInfo.ModbusDataValueType.ASCII, 
+                                                  20, 1, 0,2,0);
+            _commService.addModbusRTUReadRegister("Firmware No.", devAddress,1, ModbusRegisterInfo.ModbusRegisterType.HoldingRegister, ModbusRegisterInfo.ModbusDataValueType.ASCII, 
+                                                  20, 1, 0,2,0);
+            _commService.addModbusRTUReadRegister("Serial No.", devAddress,2, ModbusRegisterInfo.ModbusRegisterType.HoldingRegister, ModbusRegisterInfo.ModbusDataValueType.ASCII, 
+                                                  20, 2, 0,4,0);
          
             // The settings must be loaded before start, which opens the port with them. Main_Load
             // also reads DeviceAddress from _comConfig after this.
@@ -96,9 +96,9 @@ namespace AltaDex
                 ModbusTransferValues firmware = _commService.getRegisterValuesUsingIndex(1);
                 ModbusTransferValues serial = _commService.getRegisterValuesUsingIndex(2);
 
-                tbHardwareNum.Text = hardware.registerValue.ToString();
-                tbFirmware.Text = firmware.registerValue.ToString();
-                tbSerial.Text = serial.registerValue.ToString();
+                tbHardwareNum.Text = hardware.AsciiValue;
+                tbFirmware.Text = firmware.AsciiValue;
+                tbSerial.Text = serial.AsciiValue;
             }
 
             List<ModbusTransferValues> manualReturnList = _commService.getManualReturnList();
@@ -114,10 +114,10 @@ namespace AltaDex
                     {
                         _configItemList[i].ModbusRegInfo.registerValue = vals.registerValue;
                         _configItemList[i].updated = true;
-                        // Replies to writes (Input or InputHolding) leave the Online Value cell
+                        // Replies to writes (WriteSingleRegister_06 or WriteMultRegisters_16) leave the Online Value cell
                         // empty, so only reads fill column 5; values are rounded to 6 decimals for
                         // display only.
-                        if( _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.InputHolding && _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.Input)
+                        if( _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16 && _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06)
                         {
                             dgvConfigData.Rows[i].Cells[5].Value = Math.Round(vals.registerValue, 6);
                         }
@@ -179,9 +179,9 @@ namespace AltaDex
             {
                 ConfigItems item = _configItemList[i];
                 _configItemList[i].updated = false;
-                // The type is reset to Holding because an earlier write leaves this shared
+                // The type is reset to HoldingRegister because an earlier write leaves this shared
                 // ModbusRegInfo set to a write type.
-                item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.Holding;
+                item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.HoldingRegister;
                 _commService.addManualRegister(item.ModbusRegInfo.Name,item.ModbusRegInfo.DeviceAddress, 
                                                item.ModbusRegInfo.RegisterAddress, item.ModbusRegInfo.RegisterType,
                                                item.ModbusRegInfo.DataValueType, 20,(int)item.ModbusRegInfo.NumberOfRegisters,0,0,0,
@@ -211,14 +211,15 @@ namespace AltaDex
                     _configItemList[e.RowIndex].updated = false;
 
                     item.ModbusRegInfo.ValueToWrite = item.offlineValue;
-                    // In this tool, writing a multi-register value uses InputHolding and writing a
-                    // single register uses Input. Reads use Holding, and timUpdate uses the type
-                    // to decide whether to show the returned value.
+                    // In this tool, writing a multi-register value uses WriteMultRegisters_16 and
+                    // writing a single register uses WriteSingleRegister_06. Reads use
+                    // HoldingRegister, and timUpdate uses the type to decide whether to show the
+                    // returned value.
                     if(item.ModbusRegInfo.NumberOfRegisters > 1)
                     {
-                        item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.InputHolding;
+                        item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16;
                     }else{
-                        item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.Input;
+                        item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06;
                     }
                     _commService.addManualRegister(item.ModbusRegInfo);
 
@@ -233,9 +234,9 @@ namespace AltaDex
 
                     ConfigItems item = _configItemList[e.RowIndex];
                     // A single read still puts the default value into ValueToWrite, but its
-                    // register type is set to Holding.
+                    // register type is set to HoldingRegister.
                     item.ModbusRegInfo.ValueToWrite = item.defaultValue;
-                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.Holding;
+                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.HoldingRegister;
                     _commService.addManualRegister(item.ModbusRegInfo);
 
                     startProcess();
@@ -320,9 +321,9 @@ namespace AltaDex
                 ConfigItems item = _configItemList[i];
                 if(item.ModbusRegInfo.NumberOfRegisters > 1)
                 {
-                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.InputHolding;
+                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16;
                 }else{
-                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.Input;
+                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06;
                 }
                 item.ModbusRegInfo.ValueToWrite = item.offlineValue;
 
@@ -348,9 +349,9 @@ namespace AltaDex
                 ConfigItems item = _configItemList[i];
                 if(item.ModbusRegInfo.NumberOfRegisters > 1)
                 {
-                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.InputHolding;
+                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16;
                 }else{
-                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.Input;
+                    item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06;
                 }
                 item.ModbusRegInfo.ValueToWrite = item.defaultValue;
                 // Only the default-write sets messageDelay on the stored info; the call below

@@ -61,43 +61,43 @@ namespace AltaDex
             // decimals.
             switch (DataValueType)
             {
-                case ModbusRegisterInfo.ModbusDataValueType.I16:
+                case ModbusRegisterInfo.ModbusDataValueType.Int16:
                     nudValue.Maximum = 32767;
                     nudValue.Minimum = -32768;
                     nudValue.DecimalPlaces = 0;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.U16:
+                case ModbusRegisterInfo.ModbusDataValueType.UInt16:
                     nudValue.Maximum = 65535;
                     nudValue.Minimum = 0;
                     nudValue.DecimalPlaces = 0;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.I32:
+                case ModbusRegisterInfo.ModbusDataValueType.Int32:
                     nudValue.Maximum = Int32.MaxValue;
                     nudValue.Minimum = Int32.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.I32_SWAPED:
+                case ModbusRegisterInfo.ModbusDataValueType.Int32Swapped:
                     nudValue.Maximum = Int32.MaxValue;
                     nudValue.Minimum = Int32.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.U32:
+                case ModbusRegisterInfo.ModbusDataValueType.UInt32:
                     nudValue.Maximum = UInt32.MaxValue;
                     nudValue.Minimum = UInt32.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.U32_SWAPED:
+                case ModbusRegisterInfo.ModbusDataValueType.UInt32Swapped:
                     nudValue.Maximum = UInt32.MaxValue;
                     nudValue.Minimum = UInt32.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
                 // Float entry is limited to the Int32 range, with six decimal places.
-                case ModbusRegisterInfo.ModbusDataValueType.Float32:
+                case ModbusRegisterInfo.ModbusDataValueType.SingleFloat:
                     nudValue.Maximum = Int32.MaxValue;
                     nudValue.Minimum = Int32.MinValue;
                     nudValue.DecimalPlaces = 6;
                     break;
-                case ModbusRegisterInfo.ModbusDataValueType.Float32_SWAPED:
+                case ModbusRegisterInfo.ModbusDataValueType.SingleFloatSwapped:
                     nudValue.Maximum = Int32.MaxValue;
                     nudValue.Minimum = Int32.MinValue;
                     nudValue.DecimalPlaces = 6;

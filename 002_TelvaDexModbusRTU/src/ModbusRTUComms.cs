@@ -19,6 +19,15 @@ namespace TelvaDex.ModbusRTU
 
         public bool IsASCII = false;
 
+        /// <summary>
+        /// The read function codes that readHoldingRegisterFormat sends for each register type.
+        /// </summary>
+        public enum ModbusFunctionCode
+        {
+            ReadHoldingRegistersRequest = 3,
+            ReadInputRegistersRequest = 4
+        }
+
         public ModbusRTUComms()
         {
         }

@@ -818,10 +818,11 @@ namespace TelvaDex.ModbusRTU
                     else //Write Mult needs to check one more return value
                     {
                         // The write-multiple reply echoes the register count as a big-endian word
-                        // at bytes 3-4; it is compared with the count that was asked for.
+                        // at bytes 4-5, after the start address; it is compared with the count
+                        // that was asked for.
                         byte[] byteH = new byte[2];
-                        byteH[1] = returnedBytes[3];//high byte
-                        byteH[0] = returnedBytes[4];
+                        byteH[1] = returnedBytes[4];//high byte
+                        byteH[0] = returnedBytes[5];
                         short sent = BitConverter.ToInt16(byteH, 0);
                         if (sent != tempRegInfo.NumberOfRegisters)
                         {

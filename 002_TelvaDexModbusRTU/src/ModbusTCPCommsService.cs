@@ -32,6 +32,9 @@ namespace TelvaDex.ModbusRTU
         private int _failedReadAttempts = 0;
         private object _failedReadAttemptsObject = new object();
         private bool _threadingTimerForceStop = false;
+        //address and port last given to start, used again by TryReConnect
+        private string _ipAddress;
+        private Int32 _port;
 
 
         public ModbusTCPCommsService()
@@ -55,6 +58,8 @@ namespace TelvaDex.ModbusRTU
 
             // Replaces the comms object without closing the previous connection.
             _modbusTCPComms = new ModbusTCPComms();
+            _ipAddress = IPAddress;
+            _port = Port;
 
             _threadingTimerForceStop = false;
             lock (_commErrorObject)
@@ -77,8 +82,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     _commError = true;
                 }
-                // Reconnect attempts are scheduled every second, but TryReConnect has an empty
-                // body.
+                // Reconnect attempts are scheduled every second; TryReConnect stops this timer on
+                // entry, so each attempt is a one-shot.
                 _reconnectTimer.Change(1000, 1000);
             }
          
@@ -101,6 +106,10 @@ namespace TelvaDex.ModbusRTU
 
         public void stop()
         {
+            _threadingTimerForceStop = true;
+            _threadingTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _reconnectTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            _modbusTCPComms.Close();
         }
 
 
@@ -193,12 +202,16 @@ namespace TelvaDex.ModbusRTU
 
         private void TryReConnect()
         {
+            _reconnectTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            if (!_threadingTimerForceStop)
+            {
+                start(_ipAddress, _port);
+            }
         }
 
         private void ReadValuesModbusTCP()
         {
-            // The timer is stopped and never re-armed here, so each start() gives a single pass
-            // over the registers.
+            // The timer is stopped during the pass and re-armed after it unless stop() was called.
             _threadingTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
             // Count is read outside the lock, so registers added during a pass may or may not be
@@ -278,6 +291,7 @@ namespace TelvaDex.ModbusRTU
                 }
                 
             }
+            if (!_threadingTimerForceStop) _threadingTimer.Change(100, 100);
         }
 
 

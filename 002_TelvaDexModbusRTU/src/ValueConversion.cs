@@ -337,8 +337,8 @@ namespace TelvaDex.ModbusRTU
         }
         /// <summary>
         /// Returns null for ASCII, Bool, unlisted types and out-of-range values. The bounds are
-        /// exclusive, so the exact limits (for example 0 and 255 for Byte) are rejected. The
-        /// Convert calls round half to even, so 2.5 becomes 2.
+        /// inclusive, so every value the type holds (for example 0 to 255 for Byte) is accepted.
+        /// The Convert calls round half to even, so 2.5 becomes 2.
         /// </summary>
         public byte[] ConvertValueToBytes(ModbusDataValueType dataValueType, double value)
         {
@@ -353,7 +353,7 @@ namespace TelvaDex.ModbusRTU
                     goodValue = false; // not usable so skip for now
                     break;
                 case ModbusDataValueType.Byte:
-                    if(value > 0 && value < 255)
+                    if(value >= 0 && value <= 255)
                     {
                         valBytes = new byte[1];
                         valBytes[0] = Convert.ToByte(value);
@@ -361,7 +361,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int16:
-                    if(value >-32768 && value < 32767)
+                    if(value >= -32768 && value <= 32767)
                     {
                         Int16 val = Convert.ToInt16(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -370,7 +370,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int32:
-                    if(value > -2147483648 && value < 2147483647)
+                    if(value >= -2147483648 && value <= 2147483647)
                     {
                         Int32 val = Convert.ToInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -379,7 +379,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int32Swapped:
-                    if (value > -2147483648 && value < 2147483647)
+                    if (value >= -2147483648 && value <= 2147483647)
                     {
                         Int32 val = Convert.ToInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -388,7 +388,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int64:
-                    if(value < 9223372036854775808 && value > -9223372036854775808)
+                    if(value < 9223372036854775808 && value >= -9223372036854775808)
                     {
                         Int64 val = Convert.ToInt64(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -397,7 +397,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Sbyte:
-                    if(value > -128 && value < 127)
+                    if(value >= -128 && value <= 127)
                     {
                         SByte val = Convert.ToSByte(value);
                         // Written as a 2-byte Int16 in host order and not reversed, unlike the
@@ -407,7 +407,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.SingleFloat:
-                    if(value > -3.4028234663852886E+38 && value < 3.4028234663852886E+38)
+                    if(value >= -3.4028234663852886E+38 && value <= 3.4028234663852886E+38)
                     {
                         Single val = (Single)value;
                         valBytes = BitConverter.GetBytes(val);
@@ -416,7 +416,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.SingleFloatSwapped:
-                    if (value > -3.4028234663852886E+38 && value < 3.4028234663852886E+38)
+                    if (value >= -3.4028234663852886E+38 && value <= 3.4028234663852886E+38)
                     {
                         Single val = (Single)value;
                         valBytes = BitConverter.GetBytes(val);
@@ -427,7 +427,7 @@ namespace TelvaDex.ModbusRTU
                 case ModbusDataValueType.DoubleFloat:
                     // The bounds exclude double.MinValue, the failure marker returned when
                     // reading.
-                    if(value > Double.MinValue && value < Double.MaxValue)
+                    if(value > Double.MinValue && value <= Double.MaxValue)
                     {
                         valBytes = BitConverter.GetBytes(value);
                         valBytes = changeBytesToNetworkOrder(valBytes);
@@ -435,7 +435,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt16:
-                    if(value > 0 && value < 65535)
+                    if(value >= 0 && value <= 65535)
                     {
                         UInt16 val = Convert.ToUInt16(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -444,7 +444,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt32:
-                    if(value > 0 && value < 4294967295)
+                    if(value >= 0 && value <= 4294967295)
                     {
                         UInt32 val = Convert.ToUInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -453,7 +453,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt32Swapped:
-                    if (value > 0 && value < 4294967295)
+                    if (value >= 0 && value <= 4294967295)
                     {
                         UInt32 val = Convert.ToUInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -462,7 +462,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt64:
-                    if (value > 0 && value < 18446744073709551615)
+                    if (value >= 0 && value < 18446744073709551615)
                     {
                         UInt64 val = Convert.ToUInt64(value);
                         valBytes = BitConverter.GetBytes(val);
