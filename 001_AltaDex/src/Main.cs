@@ -114,9 +114,9 @@ namespace AltaDex
                     {
                         _configItemList[i].ModbusRegInfo.registerValue = vals.registerValue;
                         _configItemList[i].updated = true;
-                        // Replies to writes (WriteSingleRegister_06 or WriteMultRegisters_16) leave the Online Value cell
-                        // empty, so only reads fill column 5; values are rounded to 6 decimals for
-                        // display only.
+                        // Replies to writes (WriteSingleRegister_06 or WriteMultRegisters_16)
+                        // leave the Online Value cell empty, so only reads fill column 5; values
+                        // are rounded to 6 decimals for display only.
                         if( _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16 && _configItemList[i].ModbusRegInfo.RegisterType != ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06)
                         {
                             dgvConfigData.Rows[i].Cells[5].Value = Math.Round(vals.registerValue, 6);
