@@ -127,6 +127,15 @@ namespace AltaDex.Tests
             }
         }
 
+        [Fact]
+        public void L3_TcpServiceStopsWhenTheDeviceWasNeverReached()
+        {
+            ModbusTCPCommsService service = new ModbusTCPCommsService();
+            service.start("127.0.0.1", FreePort());
+            Assert.True(service.checkForCommError());
+            service.stop();
+        }
+
         private void writeOverTcp(short register, short value)
         {
             ModbusTCPComms comms = new ModbusTCPComms();

@@ -298,6 +298,7 @@ namespace AltaDex
 			this.colOfflineValue.DefaultCellStyle = dataGridViewCellStyle10;
 			this.colOfflineValue.HeaderText = "Offline Value";
 			this.colOfflineValue.Name = "colOfflineValue";
+			this.colOfflineValue.ReadOnly = true;
 			this.colOfflineValue.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
 			this.colOfflineValue.Width = 125;
 			// 

@@ -34,8 +34,7 @@ namespace TelvaDex.ModbusRTU
 
         public void Close()
         {
-            // Throws if Connect never succeeded, since _client is still null then.
-            _client.Close();
+            _client?.Close();
 
         }
 
