@@ -2,7 +2,7 @@
 """Stand-in for the Modbus device that AltaDex and the TelvaDex.ModbusRTU library talk to.
 
 It is not the device: a plain Modbus slave (unit 1) on Debian's pymodbus, whose registers are
-memory that reads return and writes change (functions 2, 3, 4, 6 and 16). Only registers 0-3
+memory that reads return and writes change (functions 1 to 6 and 16). Only registers 0-3
 start with text, the identity that AltaDex shows: hardware, firmware and serial number.
 
   device.py rtu|ascii LINK   serial, on one end of a socat pseudo-terminal pair whose other end
@@ -29,8 +29,9 @@ def context():
     for i in range(0, len(IDENTITY), 2):
         registers[i // 2] = ord(IDENTITY[i]) << 8 | ord(IDENTITY[i + 1])
     memory = ModbusSequentialDataBlock(0, registers)
-    bits = ModbusSequentialDataBlock(0, [0] * 1000)
-    store = ModbusSlaveContext(hr=memory, ir=memory, di=bits, co=bits, zero_mode=True)
+    inputs = ModbusSequentialDataBlock(0, [0] * 1000)
+    coils = ModbusSequentialDataBlock(0, [0] * 1000)
+    store = ModbusSlaveContext(hr=memory, ir=memory, di=inputs, co=coils, zero_mode=True)
     return ModbusServerContext(slaves={1: store}, single=False)
 
 

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using AltaDex.Properties;
 using TelvaDex.ModbusRTU;
@@ -32,6 +34,15 @@ namespace AltaDex.Tests
                 Assert.Equal((decimal)maximum, value.Maximum);
                 Assert.Equal(decimals, value.DecimalPlaces);
             }
+        }
+
+        [Fact]
+        public void A6_SetValueOpensOnAValueOutsideTheLimits()
+        {
+            using (SetValue dialog = new SetValue(double.NaN, ModbusDataValueType.SingleFloat))
+                Assert.Equal(0, Get<NumericUpDown>(dialog, "nudValue").Value);
+            using (SetValue dialog = new SetValue(1e12, ModbusDataValueType.SingleFloat))
+                Assert.Equal(int.MaxValue, Get<NumericUpDown>(dialog, "nudValue").Value);
         }
 
         [Fact]
@@ -111,6 +122,9 @@ namespace AltaDex.Tests
             string[] lines = { "title", "a,b", "c", "Name,Register,Count,Type,Default",
                                "Zero,10,1,i16,-1", "", "Span,11,1,U16,2", "Gain,12,2,f32s,1.5", "Other,14,2,xyz,3", "" };
             File.WriteAllText(path, string.Join(Environment.NewLine, lines));
+            // The file's decimal point holds where the culture's decimal separator is a comma.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
                 var items = new CsvCalibrationManager().GetConfigItemsListFromCsv(path, 7);
@@ -125,6 +139,7 @@ namespace AltaDex.Tests
             }
             finally
             {
+                Thread.CurrentThread.CurrentCulture = culture;
                 File.Delete(path);
             }
         }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using TelvaDex.ModbusRTU;
 using Xunit;
@@ -60,6 +63,27 @@ namespace AltaDex.Tests
         }
 
         [Fact]
+        public void L1_ServiceWithOnlyManualItemsGoesOnAfterAnExceptionReply()
+        {
+            ModbusRTUCommsService service = new ModbusRTUCommsService();
+            service.start(_device.RtuPort, 9600, Parity.None, StopBits.One, 8, false);
+            try
+            {
+                service.addManualRegister("Signed", 1, 210, ModbusRegisterType.WriteSingleRegister_06, ModbusDataValueType.Sbyte, 20, 1, 0, 0, 0, 1, -5);
+                Assert.False(NextManualReturn(service).CommError);
+                // a count of 0 is answered with exception 3, which is also the reply's third byte
+                service.addManualRegister("None", 1, 210, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Sbyte, 20, 0, 0, 0, 0, 2, 0);
+                Assert.Equal(CommErrorType.InvalidReturnFunctionCode, NextManualReturn(service).CommErrorTypeEnum);
+                service.addManualRegister("Signed", 1, 210, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Sbyte, 20, 1, 0, 0, 0, 3, 0);
+                Assert.Equal(-5, NextManualReturn(service).registerValue);
+            }
+            finally
+            {
+                service.stop();
+            }
+        }
+
+        [Fact]
         public void L1_AMissingPortIsACommError()
         {
             ModbusRTUCommsService service = new ModbusRTUCommsService();
@@ -90,19 +114,53 @@ namespace AltaDex.Tests
         }
 
         [Fact]
+        public void L2_Service2StartsEmptyRestartsAndGoesOnAfterAnExceptionReply()
+        {
+            ModbusRTUComms comms = new ModbusRTUComms();
+            comms.connect(new SerialPort(_device.RtuPort) { ReadTimeout = 2000 });
+            Assert.True(comms.writeHoldingRegister(1, 410, -5 << 8));
+            comms.disconnect();
+
+            ModbusRTUCommsService2 service = new ModbusRTUCommsService2();
+            service._serialPortName = _device.RtuPort;
+            service.start();
+            System.Threading.Thread.Sleep(100);
+            // a count of 0 is answered with exception 3
+            service.addModbusRTUReadRegister("None", 1, 410, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Sbyte, 20, 0, 0, 0, 0);
+            service.addModbusRTUReadRegister("Signed", 1, 410, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Sbyte, 20, 1, 0, 0, 0);
+            try
+            {
+                Assert.True(Until(() => service.getRegisterValuesUsingIndex(1).UpdateCount >= 10));
+                Assert.Equal(-5, service.getRegisterValue("Signed").registerValue);
+                Assert.Equal(CommErrorType.InvalidReturnFunctionCode, service.getRegisterValuesUsingIndex(0).CommErrorTypeEnum);
+
+                service.stop();
+                int updates = service.getRegisterValuesUsingIndex(1).UpdateCount;
+                service.start();
+                Assert.True(Until(() => service.getRegisterValuesUsingIndex(1).UpdateCount > updates));
+            }
+            finally
+            {
+                service.stop();
+            }
+        }
+
+        [Fact]
         public void L3_TcpServiceKeepsPollingUntilStopped()
         {
             ModbusTCPCommsService service = new ModbusTCPCommsService();
             service.addModbusReadRegister("Hardware No.", 1, 0, ModbusRegisterType.HoldingRegister, ModbusDataValueType.ASCII, 0, 1, 0, 2, 0);
             service.addModbusReadRegister("Value", 1, 300, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Int16, 0, 1, 0, 0, 0);
+            service.addModbusReadRegister("Coil", 1, 300, ModbusRegisterType.Coil, ModbusDataValueType.Bool, 0, 1, 0, 0, 0);
             service.start("127.0.0.1", _device.TcpPort);
             Assert.True(Until(() => service.getRegisterValuesUsingIndex(0).AsciiValue == "H2"));
 
-            writeOverTcp(300, 1234);
-            Assert.True(Until(() => service.getRegisterValue("Value").registerValue == 1234));
+            writeOverTcp(6, 300, 1234);
+            writeOverTcp(5, 300, unchecked((short)0xFF00));
+            Assert.True(Until(() => service.getRegisterValue("Value").registerValue == 1234 && service.getRegisterValue("Coil").registerValue == 1));
 
             service.stop();
-            writeOverTcp(300, 4321);
+            writeOverTcp(6, 300, 4321);
             Assert.False(Until(() => service.getRegisterValue("Value").registerValue == 4321, 1));
         }
 
@@ -136,13 +194,33 @@ namespace AltaDex.Tests
             service.stop();
         }
 
-        private void writeOverTcp(short register, short value)
+        [Fact]
+        public void L3_TcpServiceMarksADeviceThatStopsAnsweringAsAnError()
+        {
+            TcpListener quiet = new TcpListener(IPAddress.Loopback, 0);
+            quiet.Start();
+            ModbusTCPCommsService service = new ModbusTCPCommsService();
+            service.addModbusReadRegister("Value", 1, 300, ModbusRegisterType.HoldingRegister, ModbusDataValueType.Int16, 0, 1, 0, 0, 0);
+            service.start("127.0.0.1", ((IPEndPoint)quiet.LocalEndpoint).Port);
+            try
+            {
+                Task<bool> errorShown = Task.Run(() => Until(() => service.getRegisterValuesUsingIndex(0).CommError));
+                Assert.True(errorShown.Wait(10000) && errorShown.Result);
+            }
+            finally
+            {
+                service.stop();
+                quiet.Stop();
+            }
+        }
+
+        private void writeOverTcp(byte function, short register, short value)
         {
             ModbusTCPComms comms = new ModbusTCPComms();
             comms.Connect("127.0.0.1", _device.TcpPort);
-            byte[] reply = comms.WriteHoldingRegister(0, 0, 6, 1, 6, register, value, 12);
+            byte[] reply = comms.WriteHoldingRegister(0, 0, 6, 1, function, register, value, 12);
             comms.Close();
-            Assert.Equal(6, reply[7]);
+            Assert.Equal(function, reply[7]);
         }
 
         [Fact]
@@ -217,6 +295,7 @@ namespace AltaDex.Tests
             Assert.Equal(2, conversion.convertValueFromReturnedBytes(reply, ModbusDataValueType.Int16, 2));
             Assert.Equal(-1.5, conversion.convertValueFromReturnedBytes(new byte[] { 1, 3, 4, 0, 0, 0xBF, 0xC0 }, ModbusDataValueType.SingleFloatSwapped, 0));
             Assert.Equal(double.MinValue, conversion.convertValueFromReturnedBytes(new byte[] { 1, 3, 2, 0 }, ModbusDataValueType.UInt16, 0));
+            Assert.Equal(-5, conversion.convertValueFromReturnedBytes(new byte[] { 1, 3, 2, 0xFB, 0 }, ModbusDataValueType.Sbyte, 0));
             Assert.Equal("A1", conversion.convertValueFromReturnedBytes(new byte[] { 1, 3, 2, 0x41, 0x31 }, ModbusDataValueType.ASCII, 0, 2));
             Assert.Equal("", conversion.convertValueFromReturnedBytes(new byte[] { 1, 3, 2, 0x41, 0x31 }, ModbusDataValueType.ASCII, 0, 3));
         }

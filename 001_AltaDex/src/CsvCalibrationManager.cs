@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using TelvaDex.ModbusRTU;
@@ -49,7 +50,7 @@ namespace AltaDex
                         // Blank lines are skipped without using an ID, so the IDs run 0, 1, 2 in
                         // row order.
                         cI.ModbusRegInfo.InternalID = internalID;
-                        cI.defaultValue = Convert.ToDouble(csvLineItems[4]);
+                        cI.defaultValue = Convert.ToDouble(csvLineItems[4], CultureInfo.InvariantCulture);
                         cI.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.InputRegister;
                         cI.ModbusRegInfo.ValueToWrite = 0;
                         internalID++;

@@ -45,12 +45,12 @@ namespace AltaDex
             InitializeComponent();
             DataValueType = dataValType;
             Value = currentValue;
-            // Limits must be set before nudValue.Value is assigned. Assigning a value outside
-            // Minimum..Maximum throws ArgumentOutOfRangeException, and the control's default range
-            // is only 0 to 100. A NaN or infinite current value throws OverflowException in the
-            // decimal cast.
+            // Limits must be set before nudValue.Value is assigned, since the control's default
+            // range is only 0 to 100. A current value outside the limits is shown at the nearest
+            // limit, and a NaN leaves the control at 0, so the dialog still opens for editing.
             setNumericInput();
-            this.nudValue.Value = (decimal)this.Value;
+            if (!double.IsNaN(this.Value))
+                this.nudValue.Value = (decimal)Math.Max((double)nudValue.Minimum, Math.Min((double)nudValue.Maximum, this.Value));
             // Reset after setup so that only the Set Value button marks a value as chosen.
             ValueSet = false;
         }

@@ -305,7 +305,8 @@ namespace TelvaDex.ModbusRTU
         }
         /// <summary>
         /// Stops polling and waits one second so callbacks already in progress can finish before
-        /// the timers are disposed and the port is closed.
+        /// the timers are disposed and the port is closed. New disarmed timers replace them so
+        /// that start can run again.
         /// </summary>
         public void stop()
         {
@@ -313,9 +314,12 @@ namespace TelvaDex.ModbusRTU
 
             _threadingTimer.Change(-1, -1);
             _waitTimer.Change(-1, -1);
+            _reconnectTimer.Change(-1, -1);
             Thread.Sleep(1000);
             _threadingTimer.Dispose();
             _waitTimer.Dispose();
+            _threadingTimer = new System.Threading.Timer(threadingTimerCallbackobject, null, -1, -1);
+            _waitTimer = new System.Threading.Timer(waitTimerCallbackobject, null, -1, -1);
             _modbusRTUComms.disconnect();
         }
 
@@ -628,6 +632,7 @@ namespace TelvaDex.ModbusRTU
                                         tempRegInfo.CommError = true;
                                         tempRegInfo.readErrorCount = 0;
                                     }
+                                    _firstBytesRead = false;
                                     _waitTimeStart = DateTime.Now;
                                     // Hands over to the wait timer, which spaces out and then
                                     // sends the next request.
@@ -661,7 +666,7 @@ namespace TelvaDex.ModbusRTU
                                 tempRegInfo.CommError = true;
                             }
 
-                          
+                            _firstBytesRead = false;
                             _waitTimeStart = DateTime.Now;
                             _waitTimer.Change(_waitTimerInterval, _waitTimerInterval);
                         }
@@ -881,10 +886,12 @@ namespace TelvaDex.ModbusRTU
             _waitTimer.Change(-1, -1);
             _threadingTimer.Change(-1, -1);
             TimeSpan span = DateTime.Now - _waitTimeStart;
-                    // Throws if the register list is empty.
-                    Double wait = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+                    // With no polled register there is no wait to keep, and only a queued manual
+                    // item is sent.
+                    Double wait = 0;
+                    if (_modbusRegisters.Count > 0) wait = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
                     double millisec = span.TotalMilliseconds;
-                    if (millisec >= wait)
+                    if (millisec >= wait && (_modbusRegisters.Count > 0 || _manualSendList.Count > 0))
                     {
                         SendNextReadRegisterRequest();
                         if (!_threadingTimerForceStop) _threadingTimer.Change(_pullTimerInterval, _pullTimerInterval);
@@ -913,8 +920,8 @@ namespace TelvaDex.ModbusRTU
             }
             if (readRegister)
             {//send whats been requested
-                sendManualItemInstead();
                 lock (_manualListLock) { _manualFlag = true; }
+                sendManualItemInstead();
             }
             else//not a manual so just do the loop
             {
@@ -985,10 +992,12 @@ namespace TelvaDex.ModbusRTU
                         {
                             int numBytes = _modbusRTUComms.writeMultipleRegisters(_manualSendList[0].DeviceAddress, _manualSendList[0].RegisterAddress, _manualSendList[0].NumberOfRegisters, temp);
                             _currentRegister = _manualSendList[0];
+                            // The reply is 8 bytes in binary framing and 17 characters in text
+                            // framing; the body length leaves out the header and the check count.
                             if (IsAscii)
-                                _currentNumberOfBytesToRead =  10 - _firstBytesLength;
+                                _currentNumberOfBytesToRead =  16 - _firstBytesLength;
                             else
-                                _currentNumberOfBytesToRead = 5 - _firstBytesLength;
+                                _currentNumberOfBytesToRead = 6 - _firstBytesLength;
                         }
                     }
                     else
@@ -1022,9 +1031,9 @@ namespace TelvaDex.ModbusRTU
         private string convertValueFromReturnedBytes(byte[] ReturnedBytes, ModbusRegisterInfo.ModbusDataValueType dataValueType, int byteOffset, int numberOfChars)
         {
             string retVal = "";
-            // If the offset would run past the end, it falls back to 0 rather than producing a
-            // negative array length.
-            if (ReturnedBytes.Length - 3 - byteOffset <= 0) { byteOffset = 0; }
+            // If the offset would run past the end, no data bytes are taken rather than producing
+            // a negative array length.
+            if (ReturnedBytes.Length - 3 - byteOffset <= 0) { byteOffset = ReturnedBytes.Length - 3; }
 
             // Keeps everything after the 3 header bytes and the offset. The check bytes stay at
             // the end, but every conversion reads only from the front.
@@ -1067,7 +1076,7 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         private double convertValueFromReturnedBytes(byte[] ReturnedBytes, ModbusRegisterInfo.ModbusDataValueType dataValueType, int byteOffset)
         {
-            if (ReturnedBytes.Length - 3 - byteOffset <= 0) { byteOffset = 0; }
+            if (ReturnedBytes.Length - 3 - byteOffset <= 0) { byteOffset = ReturnedBytes.Length - 3; }
 
             byte[] returnedBytes = new byte[ReturnedBytes.Length - 3 - byteOffset];//strips off addr, function code and checkbytes
 
@@ -1203,9 +1212,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (returnedBytes.Length >= 1)
                     {
-                        // Convert.ToSByte throws for bytes above 127. The catch below turns that
-                        // into Double.MinValue.
-                        sbyte tempSbyte = Convert.ToSByte(returnedBytes[0]);
+                        // Taken as two's complement, so bytes above 127 are negative.
+                        sbyte tempSbyte = unchecked((sbyte)returnedBytes[0]);
                         retVal = tempSbyte;
                     }
                     else
@@ -1337,11 +1345,11 @@ namespace TelvaDex.ModbusRTU
 
         /// <summary>
         /// Reverses the byte order on little-endian hosts. For example, 01 02 becomes 02 01, which
-        /// BitConverter.ToInt16 reads as 258.
+        /// BitConverter.ToInt16 reads as 258. Big-endian hosts get the input back unchanged.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)
         {
-            byte[] returnArray = new byte[byteArray.Length];
+            byte[] returnArray = byteArray;
             if (BitConverter.IsLittleEndian)
                 returnArray = byteArray.Reverse().ToArray(); //this is legal c#
             return returnArray;

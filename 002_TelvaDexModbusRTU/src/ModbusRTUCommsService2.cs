@@ -242,11 +242,14 @@ namespace TelvaDex.ModbusRTU
             _threadingTimerForceStop = true;
             _threadingTimer.Change(-1, -1);
             _waitTimer.Change(-1, -1);
-            // Gives a callback already running time to finish before the timers are disposed; the
-            // reconnect timer is not disposed, so it can still fire.
+            _reconnectTimer.Change(-1, -1);
+            // Gives a callback already running time to finish before the timers are disposed; new
+            // disarmed ones replace them so that start can run again.
             System.Threading.Thread.Sleep(1000);
             _threadingTimer.Dispose();
             _waitTimer.Dispose();
+            _threadingTimer = new System.Threading.Timer(threadingTimerCallbackobject, null, -1, -1);
+            _waitTimer = new System.Threading.Timer(waitTimerCallbackobject, null, -1, -1);
             _modbusRTUComms.disconnect();
         }
 
@@ -440,6 +443,7 @@ namespace TelvaDex.ModbusRTU
                         _modbusRegisters[_currentRegisterCount].CommError = true;
                         _modbusRegisters[_currentRegisterCount].readErrorCount = 0;
                     }
+                    _firstBytesRead = false;
                     _waitTimeStart = System.DateTime.Now;
                     _waitTimer.Change(_waitTimerInterval, _waitTimerInterval);
                 }
@@ -462,6 +466,7 @@ namespace TelvaDex.ModbusRTU
                     _modbusRegisters[_currentRegisterCount].registerValue = 0;
                     _modbusRegisters[_currentRegisterCount].CommError = true;
                 }
+                _firstBytesRead = false;
                 _waitTimeStart = System.DateTime.Now;
                 _waitTimer.Change(_waitTimerInterval, _waitTimerInterval);
             }
@@ -596,7 +601,10 @@ namespace TelvaDex.ModbusRTU
 
             TimeSpan tempTimeSpan = System.DateTime.Now - _waitTimeStart;
             // Each register sets its own pause between the end of its cycle and the next request.
-            double tempdoubleA = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+            // With no register listed yet nothing is sent, and the wait timer keeps checking.
+            double tempdoubleA = Double.MaxValue;
+            if (_modbusRegisters.Count > 0)
+                tempdoubleA = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
             double tempdoubleB = tempTimeSpan.TotalMilliseconds;
 
             if (tempdoubleB >= tempdoubleA)
@@ -654,10 +662,10 @@ namespace TelvaDex.ModbusRTU
         private String convertValueFromReturnedBytes(byte[] ReturnedBytes, ModbusRegisterInfo.ModbusDataValueType dataValueType, Int32 byteOffset, Int32 numberOfChars)
         {
             String modbusRegisterValueAscii = "";
-            // An offset at or past the end of the payload falls back to the first payload byte.
+            // An offset at or past the end of the payload leaves no payload bytes to decode.
             if ((ReturnedBytes.Length - 3 - byteOffset) <= 0)
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - 3;
             }
 
             byte[] tempArray = new byte[ReturnedBytes.Length - 3 - byteOffset];
@@ -703,7 +711,7 @@ namespace TelvaDex.ModbusRTU
         {
             if ((ReturnedBytes.Length - 3 - byteOffset) <= 0)
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - 3;
             }
             
             byte[] tempArray = new byte[ReturnedBytes.Length - 3 - byteOffset];
@@ -822,9 +830,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (tempArray.Length >= 1)
                     {
-                        // Convert.ToSByte throws above 127, so bytes 0x80-0xFF end in the catch
-                        // and give Double.MinValue.
-                        sbyte tempSbyte = Convert.ToSByte(tempArray[0]);
+                        // Taken as two's complement, so bytes 0x80-0xFF are negative.
+                        sbyte tempSbyte = unchecked((sbyte)tempArray[0]);
                         modbusRegisterValue = tempSbyte;
                     }
                     else
@@ -949,13 +956,12 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// On a big-endian host this returns an all-zero array of the same length rather than the
-        /// input.
+        /// On a big-endian host this returns the input, which is already in wire order.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)
         {
 
-            byte[] tempByteArray = new byte[byteArray.Length];
+            byte[] tempByteArray = byteArray;
             if (BitConverter.IsLittleEndian)
                 tempByteArray = byteArray.Reverse().ToArray();
 

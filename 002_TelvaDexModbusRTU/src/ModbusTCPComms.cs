@@ -20,8 +20,9 @@ namespace TelvaDex.ModbusRTU
             try
             {
                 // Connect replaces any earlier client without closing it, so call Close first when
-                // reconnecting.
+                // reconnecting. A read that gets no reply within a second throws.
                 _client = new TcpClient(address, port);
+                _client.ReceiveTimeout = 1000;
             }
             catch
             {
@@ -82,8 +83,8 @@ namespace TelvaDex.ModbusRTU
             byte[] ba = ReadRegisterFormat(TransactionID, protocalID, UnitID, StartAddress, RegisterQty, RegisterType);
             ns.Write(ba, 0, ba.Length);
             byte[] returnBa = new byte[(int)ResponseLength];
-            // Read blocks until at least one byte arrives. With no receive timeout set, a device
-            // that never answers stalls this call.
+            // Read waits until at least one byte arrives, and throws when the receive timeout
+            // passes first.
             int numBytesRead = ns.Read(returnBa, 0, returnBa.Length);
             MemoryStream ms = new MemoryStream(returnBa);
 
@@ -158,7 +159,7 @@ namespace TelvaDex.ModbusRTU
             if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
                 returnVal = 4;
             if (RegisterType == ModbusRegisterInfo.ModbusRegisterType.Coil)
-                returnVal = 2;
+                returnVal = 1;
 
             return returnVal;
 

@@ -56,7 +56,8 @@ namespace TelvaDex.ModbusRTU
         public void start(string IPAddress, Int32 Port)
         {
 
-            // Replaces the comms object without closing the previous connection.
+            // Closes the previous connection before the comms object is replaced.
+            _modbusTCPComms.Close();
             _modbusTCPComms = new ModbusTCPComms();
             _ipAddress = IPAddress;
             _port = Port;

@@ -28,12 +28,11 @@ namespace TelvaDex.ModbusRTU
             if (ProtocolType == ModbusProtocolType.ModbusTcpMessage)
                 bytePointer = 9;            
 
-            // If the offset would leave no data, it is dropped and reading starts at the first
-            // data byte. If the reply is shorter than the header, the array size below is negative
-            // and the allocation throws outside the try.
+            // If the offset would leave no data, or the reply is shorter than the header, no data
+            // bytes are taken.
             if (ReturnedBytes.Length - bytePointer - byteOffset <= 0)
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - bytePointer;
             }
 
             Byte[] dataBytes = new Byte[ReturnedBytes.Length - bytePointer - byteOffset];
@@ -83,7 +82,7 @@ namespace TelvaDex.ModbusRTU
 
             if (ReturnedBytes.Length - bytePointer - byteOffset <= 0)
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - bytePointer;
             }
 
             Byte[] dataBytes = new Byte[ReturnedBytes.Length - bytePointer - byteOffset];
@@ -314,12 +313,11 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// Big-endian hosts get a zero-filled array rather than the input, so the conversions here
-        /// assume a little-endian machine.
+        /// Big-endian hosts already hold the wire order, so they get the input back unchanged.
         /// </summary>
         private Byte[] changeBytesToNetworkOrder(Byte[] byteArray)
         {
-            Byte[] returnVal = new Byte[byteArray.Length];
+            Byte[] returnVal = byteArray;
             if (BitConverter.IsLittleEndian)
                 returnVal = byteArray.Reverse().ToArray();
             return returnVal;

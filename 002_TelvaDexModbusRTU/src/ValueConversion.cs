@@ -13,11 +13,11 @@ namespace TelvaDex.ModbusRTU
         public string convertValueFromReturnedBytes(byte[] ReturnedBytes, ModbusDataValueType dataValueType, int byteOffset, int numberOfChars)
         {
             string result = "";
-            // For a 9-byte reply, offset 4 leaves 2 bytes. Offset 6 leaves 0, so the offset is
-            // reset to 0.
+            // For a 9-byte reply, offset 4 leaves 2 bytes. Offset 6 leaves 0, so no data bytes are
+            // taken and the result is empty.
             if (!((ReturnedBytes.Length - 3 - byteOffset) > 0))
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - 3;
             }
             Byte[] ReturnedDataBytes = new byte[ReturnedBytes.Length - 3 - byteOffset];
             for (int i = 0;i < ReturnedBytes.Length - 3 - byteOffset; i++)
@@ -57,7 +57,7 @@ namespace TelvaDex.ModbusRTU
         {
             if (!(((ReturnedBytes.Length - 3) - byteOffset) > 0))
             {
-                byteOffset = 0;
+                byteOffset = ReturnedBytes.Length - 3;
             }
             Byte[] ReturnedDataBytes = new byte[ReturnedBytes.Length - 3 - byteOffset];
             for (int i = 0; i < ReturnedBytes.Length - 3 - byteOffset; i++)
@@ -191,9 +191,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (!(ReturnedDataBytes.Length < 1))
                     {
-                        // Convert.ToSByte throws for bytes above 127. The catch then returns
-                        // double.MinValue instead of a negative value.
-                        sbyte sByteResult = Convert.ToSByte(ReturnedDataBytes[0]);
+                        // The byte is taken as two's complement, so bytes above 127 are negative.
+                        sbyte sByteResult = unchecked((sbyte)ReturnedDataBytes[0]);
                         value = sByteResult;
                     }
                     else
@@ -323,12 +322,12 @@ namespace TelvaDex.ModbusRTU
 
         /// <summary>
         /// On a little-endian host this reverses the array, turning high-byte-first wire order into
-        /// host order and back.
+        /// host order and back. A big-endian host already has that order and gets the input back.
         /// </summary>
         private byte[] changeBytesToNetworkOrder(byte[] byteArray)
         {
             
-            Byte[] networkOrderedDataBytes = new byte[byteArray.Length];
+            Byte[] networkOrderedDataBytes = byteArray;
             //Check the system endianness
             if (BitConverter.IsLittleEndian)
                 networkOrderedDataBytes = byteArray.Reverse().ToArray();

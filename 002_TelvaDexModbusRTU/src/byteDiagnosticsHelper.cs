@@ -62,13 +62,14 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// Expects the form made by BitConverter.ToString, such as "0A-FF"; any other text makes
+        /// Expects the form made by BitConverter.ToString, such as "0A-FF". Empty parts are
+        /// skipped, so the empty text of an empty array gives an empty array; any other text makes
         /// Convert.ToByte throw.
         /// </summary>
         public byte[] StringToByteArray(String value)
         {
             String input = value;  
-            String[] sKeys = input.Split('-');  
+            String[] sKeys = input.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);  
             byte[] keys = new byte[sKeys.Length];
 
             for (int i = 0; i < sKeys.Length; i++)  
