@@ -62,13 +62,13 @@ namespace AltaDex
             switch (DataValueType)
             {
                 case ModbusRegisterInfo.ModbusDataValueType.Int16:
-                    nudValue.Maximum = 32767;
-                    nudValue.Minimum = -32768;
+                    nudValue.Maximum = Int16.MaxValue;
+                    nudValue.Minimum = Int16.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
                 case ModbusRegisterInfo.ModbusDataValueType.UInt16:
-                    nudValue.Maximum = 65535;
-                    nudValue.Minimum = 0;
+                    nudValue.Maximum = UInt16.MaxValue;
+                    nudValue.Minimum = UInt16.MinValue;
                     nudValue.DecimalPlaces = 0;
                     break;
                 case ModbusRegisterInfo.ModbusDataValueType.Int32:

@@ -53,13 +53,13 @@ namespace TelvaDex.ModbusRTU
         {
             byte slaveAddress = deviceAddress;
             // Any register type other than InputRegister keeps function code 3.
-            byte readCommand = 0x03;
+            byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
-                readCommand = 0x03;
+                readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //If is input register then command is 4
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
-                readCommand = 0x04;
+                readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
 
             short regAddress = registerAddress;
             short regQuantity = registerQuantity;
@@ -84,13 +84,13 @@ namespace TelvaDex.ModbusRTU
         public byte[] readHoldingRegisterFormat2(byte deviceAddress, short registerAddress, short registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType)
         {
             byte slaveAddress = deviceAddress;
-            byte readCommand = 0x03;
+            byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
-                readCommand = 0x03;
+                readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //If is input register then command is 4
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
-                readCommand = 0x04;
+                readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
 
             short regAddress = registerAddress;
             short regQuantity = registerQuantity;
@@ -129,13 +129,13 @@ namespace TelvaDex.ModbusRTU
         public byte[] readHoldingRegisterFormat3(byte deviceAddress, short registerAddress, short registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType, bool isAscii)
         {
             byte slaveAddress = deviceAddress;
-            byte readCommand = 0x03;
+            byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
-                readCommand = 0x03;
+                readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //If is input register then command is 4
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
-                readCommand = 0x04;
+                readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
             short regAddress = registerAddress;
             short regQuantity = registerQuantity;
             MemoryStream memoryStream = new MemoryStream();

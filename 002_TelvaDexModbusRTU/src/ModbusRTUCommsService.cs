@@ -553,19 +553,19 @@ namespace TelvaDex.ModbusRTU
                                 _firstBytesRead = true;
                                 byte tempFuncCode;
                                 // Default is 4, used for any register type not listed below.
-                                tempFuncCode = (byte)4;   //didnt set and function failed on error side                                
+                                tempFuncCode = (byte)ModbusRTUComms.ModbusFunctionCode.ReadInputRegistersRequest;   //didnt set and function failed on error side                                
 
                                 if (tempRegInfo.RegisterType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
                                 {
-                                    tempFuncCode = (byte)3;
+                                    tempFuncCode = (byte)ModbusRTUComms.ModbusFunctionCode.ReadHoldingRegistersRequest;
                                 }
                                 else if (tempRegInfo.RegisterType == ModbusRegisterInfo.ModbusRegisterType.WriteSingleRegister_06)
                                 {
-                                    tempFuncCode = (byte)6;
+                                    tempFuncCode = 6;
                                 }
                                 else if (tempRegInfo.RegisterType == ModbusRegisterInfo.ModbusRegisterType.WriteMultRegisters_16)
                                 {
-                                    tempFuncCode = (byte)16;
+                                    tempFuncCode = 16;
                                 }
 
                                 // A mismatch covers an exception reply as well as a reply meant

@@ -352,7 +352,7 @@ namespace TelvaDex.ModbusRTU
                     goodValue = false; // not usable so skip for now
                     break;
                 case ModbusDataValueType.Byte:
-                    if(value >= 0 && value <= 255)
+                    if(value >= 0 && value <= Byte.MaxValue)
                     {
                         valBytes = new byte[1];
                         valBytes[0] = Convert.ToByte(value);
@@ -360,7 +360,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int16:
-                    if(value >= -32768 && value <= 32767)
+                    if(value >= Int16.MinValue && value <= Int16.MaxValue)
                     {
                         Int16 val = Convert.ToInt16(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -369,7 +369,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int32:
-                    if(value >= -2147483648 && value <= 2147483647)
+                    if(value >= Int32.MinValue && value <= Int32.MaxValue)
                     {
                         Int32 val = Convert.ToInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -378,7 +378,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int32Swapped:
-                    if (value >= -2147483648 && value <= 2147483647)
+                    if (value >= Int32.MinValue && value <= Int32.MaxValue)
                     {
                         Int32 val = Convert.ToInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -387,7 +387,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Int64:
-                    if(value < 9223372036854775808 && value >= -9223372036854775808)
+                    if(value < Int64.MaxValue && value >= Int64.MinValue)
                     {
                         Int64 val = Convert.ToInt64(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -396,7 +396,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.Sbyte:
-                    if(value >= -128 && value <= 127)
+                    if(value >= SByte.MinValue && value <= SByte.MaxValue)
                     {
                         SByte val = Convert.ToSByte(value);
                         // Written as a 2-byte Int16 in host order and not reversed, unlike the
@@ -406,7 +406,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.SingleFloat:
-                    if(value >= -3.4028234663852886E+38 && value <= 3.4028234663852886E+38)
+                    if(value >= Single.MinValue && value <= Single.MaxValue)
                     {
                         Single val = (Single)value;
                         valBytes = BitConverter.GetBytes(val);
@@ -415,7 +415,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.SingleFloatSwapped:
-                    if (value >= -3.4028234663852886E+38 && value <= 3.4028234663852886E+38)
+                    if (value >= Single.MinValue && value <= Single.MaxValue)
                     {
                         Single val = (Single)value;
                         valBytes = BitConverter.GetBytes(val);
@@ -434,7 +434,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt16:
-                    if(value >= 0 && value <= 65535)
+                    if(value >= 0 && value <= UInt16.MaxValue)
                     {
                         UInt16 val = Convert.ToUInt16(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -443,7 +443,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt32:
-                    if(value >= 0 && value <= 4294967295)
+                    if(value >= 0 && value <= UInt32.MaxValue)
                     {
                         UInt32 val = Convert.ToUInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -452,7 +452,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt32Swapped:
-                    if (value >= 0 && value <= 4294967295)
+                    if (value >= 0 && value <= UInt32.MaxValue)
                     {
                         UInt32 val = Convert.ToUInt32(value);
                         valBytes = BitConverter.GetBytes(val);
@@ -461,7 +461,7 @@ namespace TelvaDex.ModbusRTU
                     else goodValue = false;
                     break;
                 case ModbusDataValueType.UInt64:
-                    if (value >= 0 && value < 18446744073709551615)
+                    if (value >= 0 && value < UInt64.MaxValue)
                     {
                         UInt64 val = Convert.ToUInt64(value);
                         valBytes = BitConverter.GetBytes(val);
