@@ -184,7 +184,7 @@ namespace AltaDex
                 item.ModbusRegInfo.RegisterType = ModbusRegisterInfo.ModbusRegisterType.HoldingRegister;
                 _commService.addManualRegister(item.ModbusRegInfo.Name,item.ModbusRegInfo.DeviceAddress, 
                                                item.ModbusRegInfo.RegisterAddress, item.ModbusRegInfo.RegisterType,
-                                               item.ModbusRegInfo.DataValueType, 20,(int)item.ModbusRegInfo.NumberOfRegisters,0,0,0,
+                                               item.ModbusRegInfo.DataValueType, 20,item.ModbusRegInfo.NumberOfRegisters,0,0,0,
                                                item.ModbusRegInfo.InternalID,item.ModbusRegInfo.ValueToWrite);
             }
 
@@ -329,7 +329,7 @@ namespace AltaDex
 
                 _commService.addManualRegister(item.ModbusRegInfo.Name,item.ModbusRegInfo.DeviceAddress, 
                                                item.ModbusRegInfo.RegisterAddress, item.ModbusRegInfo.RegisterType,
-                                               item.ModbusRegInfo.DataValueType, 20,(int)item.ModbusRegInfo.NumberOfRegisters,0,0,0,
+                                               item.ModbusRegInfo.DataValueType, 20,item.ModbusRegInfo.NumberOfRegisters,0,0,0,
                                                item.ModbusRegInfo.InternalID,item.ModbusRegInfo.ValueToWrite);
             }
 
@@ -360,7 +360,7 @@ namespace AltaDex
 
                 _commService.addManualRegister(item.ModbusRegInfo.Name,item.ModbusRegInfo.DeviceAddress, 
                                                item.ModbusRegInfo.RegisterAddress, item.ModbusRegInfo.RegisterType,
-                                               item.ModbusRegInfo.DataValueType, 20,(int)item.ModbusRegInfo.NumberOfRegisters,0,0,0,
+                                               item.ModbusRegInfo.DataValueType, 20,item.ModbusRegInfo.NumberOfRegisters,0,0,0,
                                                item.ModbusRegInfo.InternalID,item.ModbusRegInfo.ValueToWrite);
             }
 

@@ -763,7 +763,7 @@ namespace TelvaDex.ModbusRTU
                         // Modbus sends the high byte first; reversing gives the order BitConverter
                         // expects on little-endian hosts, e.g. 0x01 0x02 as Int16 gives 258.
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToDouble(BitConverter.ToDouble(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToDouble(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -780,7 +780,7 @@ namespace TelvaDex.ModbusRTU
                         TempOnlyGood[1] = tempArray[1];
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToInt16(BitConverter.ToInt16(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToInt16(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -799,7 +799,7 @@ namespace TelvaDex.ModbusRTU
                         }
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToInt32(BitConverter.ToInt32(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToInt32(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -818,7 +818,7 @@ namespace TelvaDex.ModbusRTU
                         }
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToInt64(BitConverter.ToInt64(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToInt64(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -851,7 +851,7 @@ namespace TelvaDex.ModbusRTU
                         }
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToSingle(BitConverter.ToSingle(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToSingle(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -879,7 +879,7 @@ namespace TelvaDex.ModbusRTU
                         TempOnlyUsed[3] = TempOnlyGood[1];
 
 
-                        modbusRegisterValue = Convert.ToSingle(BitConverter.ToSingle(TempOnlyUsed, 0));
+                        modbusRegisterValue = BitConverter.ToSingle(TempOnlyUsed, 0);
                     }
                     else
                     {
@@ -897,7 +897,7 @@ namespace TelvaDex.ModbusRTU
                         TempOnlyGood[1] = tempArray[1];
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToUInt16(BitConverter.ToUInt16(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToUInt16(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -916,7 +916,7 @@ namespace TelvaDex.ModbusRTU
                         }
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToUInt32(BitConverter.ToUInt32(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToUInt32(TempOnlyGood, 0);
                     }
                     else
                     {
@@ -935,7 +935,7 @@ namespace TelvaDex.ModbusRTU
                         }
 
                         TempOnlyGood = changeBytesToNetworkOrder(TempOnlyGood);
-                        modbusRegisterValue = Convert.ToUInt64(BitConverter.ToUInt64(TempOnlyGood, 0));
+                        modbusRegisterValue = BitConverter.ToUInt64(TempOnlyGood, 0);
                     }
                     else
                     {

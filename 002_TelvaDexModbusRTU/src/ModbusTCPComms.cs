@@ -62,7 +62,7 @@ namespace TelvaDex.ModbusRTU
             // host order before BinaryWriter writes it in little-endian order.
             writer.Write(IPAddress.HostToNetworkOrder(transactionID));
             writer.Write(IPAddress.HostToNetworkOrder(protocalID));
-            writer.Write(IPAddress.HostToNetworkOrder((Int16)length));
+            writer.Write(IPAddress.HostToNetworkOrder(length));
             writer.Write(unitID);
             writer.Write(functionCode);
             writer.Write(IPAddress.HostToNetworkOrder(startAddress));
@@ -82,7 +82,7 @@ namespace TelvaDex.ModbusRTU
 
             byte[] ba = ReadRegisterFormat(TransactionID, protocalID, UnitID, StartAddress, RegisterQty, RegisterType);
             ns.Write(ba, 0, ba.Length);
-            byte[] returnBa = new byte[(int)ResponseLength];
+            byte[] returnBa = new byte[ResponseLength];
             // Read waits until at least one byte arrives, and throws when the receive timeout
             // passes first.
             int numBytesRead = ns.Read(returnBa, 0, returnBa.Length);
@@ -111,7 +111,7 @@ namespace TelvaDex.ModbusRTU
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write(IPAddress.HostToNetworkOrder(transactionID));
             writer.Write(IPAddress.HostToNetworkOrder(protocalID));
-            writer.Write(IPAddress.HostToNetworkOrder((Int16)length));
+            writer.Write(IPAddress.HostToNetworkOrder(length));
             writer.Write(unitID);
             writer.Write(functionCode);
             writer.Write(IPAddress.HostToNetworkOrder(startAddress));
@@ -129,7 +129,7 @@ namespace TelvaDex.ModbusRTU
 
             byte[] ba = WriteHoldingRegistersFormat(TransactionID, protocalID, Length, UnitID, FunctionCode, StartAddress, RegisterValue);
             ns.Write(ba, 0, ba.Length);
-            byte[] returnBa = new byte[(int)ResponseLength];
+            byte[] returnBa = new byte[ResponseLength];
             int numBytesRead = ns.Read(returnBa, 0, returnBa.Length);
             MemoryStream ms = new MemoryStream(returnBa);
 
@@ -141,7 +141,7 @@ namespace TelvaDex.ModbusRTU
 
             byte[] ba = WriteHoldingRegistersFormat(TransactionID, protocalID, Length, UnitID, FunctionCode, OutputAddress, OutputValue);
             ns.Write(ba, 0, ba.Length);
-            byte[] returnBa = new byte[(int)ResponseLength];
+            byte[] returnBa = new byte[ResponseLength];
             int numBytesRead = ns.Read(returnBa, 0, returnBa.Length);
             MemoryStream ms = new MemoryStream(returnBa);
 

@@ -197,7 +197,7 @@ namespace TelvaDex.ModbusRTU
                     {
                         sbyte j;
                         j = unchecked((sbyte)dataBytes[0]);
-                        returnvalue = (double)j;
+                        returnvalue = j;
                     }
                     else
                     {
