@@ -183,12 +183,12 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public void sendReadHoldingRegisterRequest(byte deviceAddress, short RegisterAddress, short RegisterQty, ModbusRegisterInfo.ModbusRegisterType RegisterType)
         {
-            byte[] serialPortOutData1 = readHoldingRegisterFormat(deviceAddress, RegisterAddress, RegisterQty, RegisterType);
+            byte[] serialPortOutData = readHoldingRegisterFormat(deviceAddress, RegisterAddress, RegisterQty, RegisterType);
             CyclicalRedundancyCheck crc = new CyclicalRedundancyCheck();
-            byte[] crcBytes = crc.CalculateCRC(serialPortOutData1);
+            byte[] crcBytes = crc.CalculateCRC(serialPortOutData);
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
-            foreach (byte b in serialPortOutData1)
+            foreach (byte b in serialPortOutData)
             {
                 writer.Write(b);
             }
@@ -206,9 +206,9 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public int sendReadHoldingRegisterRequest3(byte deviceAddress, short RegisterAddress, short RegisterQty, ModbusRegisterInfo.ModbusRegisterType RegisterType)
         {
-            byte[] serialPortOutData1 = readHoldingRegisterFormat3(deviceAddress, RegisterAddress, RegisterQty, RegisterType, IsASCII);
-            _serialPort.Write(serialPortOutData1, 0, serialPortOutData1.Length);
-            return serialPortOutData1.Length;
+            byte[] serialPortOutData = readHoldingRegisterFormat3(deviceAddress, RegisterAddress, RegisterQty, RegisterType, IsASCII);
+            _serialPort.Write(serialPortOutData, 0, serialPortOutData.Length);
+            return serialPortOutData.Length;
         }
 
         /// <summary>
@@ -394,13 +394,13 @@ namespace TelvaDex.ModbusRTU
         public bool writeHoldingRegister(byte slaveAddress, short registerAddress, short Value)
         {
             
-            byte[] serialPortOutData1 = writeHoldingRegisterFormat(slaveAddress, registerAddress, Value);
+            byte[] serialPortOutData = writeHoldingRegisterFormat(slaveAddress, registerAddress, Value);
             CyclicalRedundancyCheck crc = new CyclicalRedundancyCheck();
-            byte[] crcBytes = crc.CalculateCRC(serialPortOutData1);
-            byte[] outputByteArray = serialPortOutData1;
+            byte[] crcBytes = crc.CalculateCRC(serialPortOutData);
+            byte[] outputByteArray = serialPortOutData;
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
-            foreach (byte b in serialPortOutData1)
+            foreach (byte b in serialPortOutData)
             {
                 writer.Write(b);
             }

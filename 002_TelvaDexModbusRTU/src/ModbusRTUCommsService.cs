@@ -75,7 +75,7 @@ namespace TelvaDex.ModbusRTU
         /// Reply timeout in milliseconds, measured from _lastSent. Text framing gets a longer limit
         /// because every byte travels as two characters.
         /// </summary>
-        int _interMessageDelay = 500;
+        int _responseTimeout = 500;
         public bool _isAscii = false;
         /// <summary>
         /// Check bytes after the data: 2 for the binary CRC, 1 for the text-mode LRC, counted after
@@ -104,14 +104,14 @@ namespace TelvaDex.ModbusRTU
                     _numOfCheckBytes = 1;
                     _firstBytesLength = 7;
                     _modbusRTUComms.IsASCII = true;                    
-                    _interMessageDelay = 1500;
+                    _responseTimeout = 1500;
                 }
                 else
                 {
                     _numOfCheckBytes = 2;
                     _firstBytesLength = 3;
                     _modbusRTUComms.IsASCII = false;
-                    _interMessageDelay = 500;
+                    _responseTimeout = 500;
                 }
             }
         }
@@ -370,7 +370,7 @@ namespace TelvaDex.ModbusRTU
 
             lock (_manualListLock)
             {
-                foreach (ModbusRegisterInfo regInfo1 in _manualRetunList)
+                foreach (ModbusRegisterInfo regInfo in _manualRetunList)
                 {
                     tempRegValues = new ModbusTransferValues();
                     
@@ -379,14 +379,14 @@ namespace TelvaDex.ModbusRTU
                         // does not block.
                         lock (_manualListLock)
                         {
-                            tempRegValues.registerValue = regInfo1.registerValue;
-                            tempRegValues.CommError = regInfo1.CommError;
-                            tempRegValues.UpdateCount = regInfo1.UpdateCount;
-                            tempRegValues.CommErrorTypeEnum = regInfo1.ModbusRegisterErrorType;
-                            tempRegValues.AsciiValue = regInfo1.AsciiValue;
-                            tempRegValues.errorInfo = regInfo1.errorInfo;
-                            tempRegValues.internalID = regInfo1.InternalID;
-                            tempRegValues.RegisterType = regInfo1.RegisterType;
+                            tempRegValues.registerValue = regInfo.registerValue;
+                            tempRegValues.CommError = regInfo.CommError;
+                            tempRegValues.UpdateCount = regInfo.UpdateCount;
+                            tempRegValues.CommErrorTypeEnum = regInfo.ModbusRegisterErrorType;
+                            tempRegValues.AsciiValue = regInfo.AsciiValue;
+                            tempRegValues.errorInfo = regInfo.errorInfo;
+                            tempRegValues.internalID = regInfo.InternalID;
+                            tempRegValues.RegisterType = regInfo.RegisterType;
                         }
                     }
                     tempList.Add(tempRegValues);
@@ -523,7 +523,7 @@ namespace TelvaDex.ModbusRTU
                     }
                     else
                     {
-                        int tempUnused = 0;
+                        int bytesToRead = 0;
 
 
                         try
@@ -531,7 +531,7 @@ namespace TelvaDex.ModbusRTU
                             // Reading BytesToRead throws if the port has gone away. Setting the
                             // counter to 4 forces the reconnect on the next check of the
                             // threshold.
-                            tempUnused = _serialPort.BytesToRead;//serial port reset causes error
+                            bytesToRead = _serialPort.BytesToRead;//serial port reset causes error
                         }
                         catch
                         {
@@ -544,7 +544,7 @@ namespace TelvaDex.ModbusRTU
                         }
                         // The header is read only once per request, and only after all of its
                         // bytes are already buffered.
-                        if ((tempUnused >= _firstBytesLength) & (!_firstBytesRead))
+                        if ((bytesToRead >= _firstBytesLength) & (!_firstBytesRead))
                         {
 
                             readNumberOfMessageBytes();
@@ -583,7 +583,7 @@ namespace TelvaDex.ModbusRTU
                         // with 2 registers: the byte count is 4 and the check is 2, so 6 bytes
                         // must follow the header. With 5 bytes already held (3 of them header), 6
                         // - (5 - 3) = 4 more must be waiting.
-                        if (tempUnused >=((_currentNumberOfBytesToRead + _numOfCheckBytes) - ( _responseBytes.Count - _firstBytesLength)) & _firstBytesRead & !errorOccurred)
+                        if (bytesToRead >=((_currentNumberOfBytesToRead + _numOfCheckBytes) - ( _responseBytes.Count - _firstBytesLength)) & _firstBytesRead & !errorOccurred)
                         {
                             try
                             {
@@ -601,12 +601,12 @@ namespace TelvaDex.ModbusRTU
                             if (!errorOccurred)
                             {
                                 // Nothing complete has arrived yet. Once the delay since the
-                                // request exceeds _interMessageDelay (500 ms binary, 1500 ms
+                                // request exceeds _responseTimeout (500 ms binary, 1500 ms
                                 // text), the exchange is treated as timed out and the cycle moves
                                 // on; before that, the poll simply runs again.
                                 TimeSpan span = DateTime.Now - _lastSent;
                                 double millisec = span.TotalMilliseconds;
-                                if (millisec > _interMessageDelay)
+                                if (millisec > _responseTimeout)
                                 {
                                     tempRegInfo.ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.CommTimeoutExceeded;
                                     _failedReadAttempts++;
@@ -687,12 +687,12 @@ namespace TelvaDex.ModbusRTU
             lock (_modbusRegistersLockObject)
             {
                 int bytesToRead = _firstBytesLength - _responseBytes.Count;
-                byte[] firsty = _modbusRTUComms.receiveFirstBytes(bytesToRead);
-                int tempNum = _modbusRTUComms._bytesRead;
+                byte[] firstBytes = _modbusRTUComms.receiveFirstBytes(bytesToRead);
+                int numBytesRead = _modbusRTUComms._bytesRead;
 
-                for (int i = 0; i < tempNum; i++)
+                for (int i = 0; i < numBytesRead; i++)
                 {
-                    _responseBytes.Add(firsty[i]);
+                    _responseBytes.Add(firstBytes[i]);
                 }
                 if (_responseBytes.Count >= _firstBytesLength)
                 {
@@ -781,7 +781,7 @@ namespace TelvaDex.ModbusRTU
             if ((_responseBytes.Count - _firstBytesLength >= _currentNumberOfBytesToRead + _numOfCheckBytes))
             {
                 byte[] returnedBytes = _responseBytes.ToArray();
-                byte[] returnedBytes2 = _responseBytes.ToArray();
+                byte[] rawReturnedBytes = _responseBytes.ToArray();
                 lock (_debugStringLock)
                 {
                     _debugString = "";
@@ -845,7 +845,7 @@ namespace TelvaDex.ModbusRTU
                     tempRegInfo.registerValue = Double.MinValue;
 
                     tempRegInfo.ModbusRegisterErrorType = ModbusRegisterInfo.CommErrorType.CheckByteError;
-                    tempRegInfo.errorInfo = BitConverter.ToString(returnedBytes2);
+                    tempRegInfo.errorInfo = BitConverter.ToString(rawReturnedBytes);
                     
                 }
                 if (manualQue)

@@ -602,12 +602,12 @@ namespace TelvaDex.ModbusRTU
             TimeSpan tempTimeSpan = System.DateTime.Now - _waitTimeStart;
             // Each register sets its own pause between the end of its cycle and the next request.
             // With no register listed yet nothing is sent, and the wait timer keeps checking.
-            double tempdoubleA = Double.MaxValue;
+            double waitTime = Double.MaxValue;
             if (_modbusRegisters.Count > 0)
-                tempdoubleA = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
-            double tempdoubleB = tempTimeSpan.TotalMilliseconds;
+                waitTime = Convert.ToDouble(_modbusRegisters[_currentRegisterCount].messageWaitTime);
+            double milliseconds = tempTimeSpan.TotalMilliseconds;
 
-            if (tempdoubleB >= tempdoubleA)
+            if (milliseconds >= waitTime)
             {
                 SendNextReadRegisterRequest();
                 if (_threadingTimerForceStop != true)

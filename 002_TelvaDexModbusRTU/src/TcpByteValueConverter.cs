@@ -101,8 +101,8 @@ namespace TelvaDex.ModbusRTU
                     if (!(dataBytes.Length < 1))
                     {
                         // Any non-zero first byte gives true.
-                        bool j = BitConverter.ToBoolean(dataBytes, 0);
-                        returnvalue = Convert.ToDouble(j);
+                        bool boolValue = BitConverter.ToBoolean(dataBytes, 0);
+                        returnvalue = Convert.ToDouble(boolValue);
                     }
                     else
                     {
@@ -114,8 +114,8 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (!(dataBytes.Length < 1))
                     {
-                        byte j = dataBytes[0];
-                        returnvalue = Convert.ToDouble(j);
+                        byte byteValue = dataBytes[0];
+                        returnvalue = Convert.ToDouble(byteValue);
                     }
                     else
                     {
@@ -195,9 +195,9 @@ namespace TelvaDex.ModbusRTU
                 {
                     if (!(dataBytes.Length < 1))
                     {
-                        sbyte j;
-                        j = unchecked((sbyte)dataBytes[0]);
-                        returnvalue = j;
+                        sbyte sbyteValue;
+                        sbyteValue = unchecked((sbyte)dataBytes[0]);
+                        returnvalue = sbyteValue;
                     }
                     else
                     {
@@ -236,14 +236,14 @@ namespace TelvaDex.ModbusRTU
                         }
                         dataByteArray = changeBytesToNetworkOrder(dataByteArray);
 
-                        Byte[] dataByteArray2 = new Byte[4];
+                        Byte[] swappedByteArray = new Byte[4];
 
-                        dataByteArray2[0] = dataByteArray[2];
-                        dataByteArray2[1] = dataByteArray[3];
-                        dataByteArray2[2] = dataByteArray[0];
-                        dataByteArray2[3] = dataByteArray[1];
+                        swappedByteArray[0] = dataByteArray[2];
+                        swappedByteArray[1] = dataByteArray[3];
+                        swappedByteArray[2] = dataByteArray[0];
+                        swappedByteArray[3] = dataByteArray[1];
 
-                        returnvalue = BitConverter.ToSingle(dataByteArray2, 0);
+                        returnvalue = BitConverter.ToSingle(swappedByteArray, 0);
 
                     }
                     else
