@@ -15,7 +15,6 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] CalculateCRC(byte[] ByteArray)
         {
-            byte[] buffer = ByteArray;
             int Index = 0;
             ushort cs = 0xffff;
             bool lb;
@@ -24,9 +23,9 @@ namespace TelvaDex.ModbusRTU
             int  i = 0;
             ushort polynomial = 0;
 
-            while (Index < buffer.Length)
+            while (Index < ByteArray.Length)
             {
-                b = buffer[Index];
+                b = ByteArray[Index];
                 bytes = BitConverter.GetBytes(cs);
                 // Each message byte is folded into the low byte of the running CRC only.
                 bytes[0] = (byte)(bytes[0] ^ b);
@@ -49,8 +48,7 @@ namespace TelvaDex.ModbusRTU
                 }
                 Index += 1;
             }
-            byte[] bytes1 = BitConverter.GetBytes(cs);
-            return bytes1;
+            return BitConverter.GetBytes(cs);
         }
         public bool GetBit(byte b, int bitNumber)
         {

@@ -51,7 +51,6 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] readHoldingRegisterFormat(byte deviceAddress, short registerAddress, short registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType)
         {
-            byte slaveAddress = deviceAddress;
             // Any register type other than InputRegister keeps function code 3.
             byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
@@ -61,17 +60,15 @@ namespace TelvaDex.ModbusRTU
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
                 readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
 
-            short regAddress = registerAddress;
-            short regQuantity = registerQuantity;
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(deviceAddress);
             writer.Write(readCommand);
             // HostToNetworkOrder on a short puts the high byte first, which is the order Modbus
             // sends 16-bit fields.
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(regQuantity));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             writer.Flush();
             memoryStream.Close();
             // MemoryStream.ToArray still returns the contents after Close.
@@ -83,7 +80,6 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] readHoldingRegisterFormat2(byte deviceAddress, short registerAddress, short registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType)
         {
-            byte slaveAddress = deviceAddress;
             byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
@@ -92,15 +88,13 @@ namespace TelvaDex.ModbusRTU
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
                 readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
 
-            short regAddress = registerAddress;
-            short regQuantity = registerQuantity;
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(deviceAddress);
             writer.Write(readCommand);
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(regQuantity));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             writer.Flush();
             memoryStream.Close();
             byte[] txArray = memoryStream.ToArray();
@@ -128,7 +122,6 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] readHoldingRegisterFormat3(byte deviceAddress, short registerAddress, short registerQuantity, ModbusRegisterInfo.ModbusRegisterType registerType, bool isAscii)
         {
-            byte slaveAddress = deviceAddress;
             byte readCommand = (byte)ModbusFunctionCode.ReadHoldingRegistersRequest;
             //if is holding register then command is 3
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.HoldingRegister)
@@ -136,15 +129,13 @@ namespace TelvaDex.ModbusRTU
             //If is input register then command is 4
             if (registerType == ModbusRegisterInfo.ModbusRegisterType.InputRegister)
                 readCommand = (byte)ModbusFunctionCode.ReadInputRegistersRequest;
-            short regAddress = registerAddress;
-            short regQuantity = registerQuantity;
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(deviceAddress);
             writer.Write(readCommand);
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(regQuantity));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(registerQuantity));
             // The snapshot is taken before any checksum is written, so the checksum covers only
             // the body.
             byte[] temp = memoryStream.ToArray();
@@ -156,8 +147,7 @@ namespace TelvaDex.ModbusRTU
                 writer.Flush();
                 memoryStream.Close();
                 temp = memoryStream.ToArray();
-                byte[] rtu = getAsciiBytes(temp);
-                return rtu;
+                return getAsciiBytes(temp);
             }
             else
             {
@@ -239,18 +229,15 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         private byte[] writeHoldingRegisterFormat(byte SlaveAddress, short registerAddress, short Value)
         {
-            byte slaveAddress = SlaveAddress;
             byte writeCommand = 0x06;
 
-            short regAddress = registerAddress;
-            short regValue = Value;
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(SlaveAddress);
             writer.Write(writeCommand);
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(regValue));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(Value));
             writer.Flush();
             return memoryStream.ToArray();
         }
@@ -260,17 +247,14 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         private byte[] writeHoldingRegisterFormat2(byte SlaveAddress, short registerAddress, byte[] ValueBytes, bool isAscii)
         {
-            byte slaveAddress = SlaveAddress;
             byte writeCommand = 0x06;
-
-            short regAddress = registerAddress;
             
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(SlaveAddress);
             writer.Write(writeCommand);
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
             foreach (var item in ValueBytes)
             {
                 writer.Write(item);
@@ -287,8 +271,7 @@ namespace TelvaDex.ModbusRTU
                 writer.Flush();
                 memoryStream.Close();
                 temp = memoryStream.ToArray();
-                byte[] rtu = getAsciiBytes(temp);
-                return rtu;
+                return getAsciiBytes(temp);
             }
             else
             {
@@ -337,11 +320,8 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] writeMultipleRegistersFormat(byte SlaveAddress, short registerAddress,short RegQty, byte[] ValueBytes, bool isAscii)
         {
-            byte slaveAddress = SlaveAddress;
             byte writeCommand = 0x10;
 
-            short regAddress = registerAddress;
-            short regQty = RegQty;
             // The byte count comes from the array length cast to a byte, so more than 255 value
             // bytes wraps around.
             byte regByteQty = (byte)ValueBytes.Length;
@@ -349,10 +329,10 @@ namespace TelvaDex.ModbusRTU
             MemoryStream memoryStream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(memoryStream);
 
-            writer.Write(slaveAddress);
+            writer.Write(SlaveAddress);
             writer.Write(writeCommand);
-            writer.Write(IPAddress.HostToNetworkOrder(regAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(regQty));
+            writer.Write(IPAddress.HostToNetworkOrder(registerAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(RegQty));
             writer.Write(regByteQty);
             foreach (var item in ValueBytes)
             {
@@ -368,8 +348,7 @@ namespace TelvaDex.ModbusRTU
                 writer.Flush();
                 memoryStream.Close();
                 temp = memoryStream.ToArray();
-                byte[] rtu = getAsciiBytes(temp);
-                return rtu;
+                return getAsciiBytes(temp);
             }
             else
             {

@@ -174,8 +174,7 @@ namespace TelvaDex.ModbusRTU
         public void start(string serialPortName,int baudRate, Parity parity, StopBits stopBits, int dataBits, bool isAscii)
         {
 
-            string tempsp = serialPortName;
-            _serialPort.PortName = tempsp;
+            _serialPort.PortName = serialPortName;
             _serialPort.BaudRate = baudRate;
             _serialPort.Parity = parity;
             _serialPort.StopBits = stopBits;

@@ -16,12 +16,11 @@ namespace TelvaDex.ModbusRTU
         private TcpClient _client;
         public void Connect(string address, int Port)
         {
-            int port = Port;
             try
             {
                 // Connect replaces any earlier client without closing it, so call Close first when
                 // reconnecting. A read that gets no reply within a second throws.
-                _client = new TcpClient(address, port);
+                _client = new TcpClient(address, Port);
                 _client.ReceiveTimeout = 1000;
             }
             catch
@@ -46,27 +45,22 @@ namespace TelvaDex.ModbusRTU
         public byte[] ReadRegisterFormat(Int16 TransactionID, Int16 ProtocalID, byte UnitID, Int16 StartAddress, Int16 RegisterQty, ModbusRegisterInfo.ModbusRegisterType RegisterType)
         {
 
-            Int16 transactionID = TransactionID;
-            Int16 protocalID = ProtocalID;
             // The length field counts the bytes after it: unit id, function code, address and
             // quantity are 1+1+2+2 = 6.
             Int16 length = 6;
-            byte unitID = UnitID;
             byte functionCode = getFunctionCode(RegisterType);
-            Int16 startAddress = StartAddress;
-            Int16 registerQty = RegisterQty;
 
             MemoryStream ms = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(ms);
             // Modbus puts the most significant byte first, so every 16-bit field is swapped from
             // host order before BinaryWriter writes it in little-endian order.
-            writer.Write(IPAddress.HostToNetworkOrder(transactionID));
-            writer.Write(IPAddress.HostToNetworkOrder(protocalID));
+            writer.Write(IPAddress.HostToNetworkOrder(TransactionID));
+            writer.Write(IPAddress.HostToNetworkOrder(ProtocalID));
             writer.Write(IPAddress.HostToNetworkOrder(length));
-            writer.Write(unitID);
+            writer.Write(UnitID);
             writer.Write(functionCode);
-            writer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(registerQty));
+            writer.Write(IPAddress.HostToNetworkOrder(StartAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(RegisterQty));
             writer.Flush();
             return ms.ToArray();
 
@@ -98,24 +92,15 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] WriteHoldingRegistersFormat(Int16 TransactionID, Int16 ProtocalID, Int16 Length, byte UnitID, byte FunctionCode, Int16 StartAddress, Int16 RegisterValues)
         {
-
-            Int16 transactionID = TransactionID;
-            Int16 protocalID = ProtocalID;
-            Int16 length = Length;
-            byte unitID = UnitID;
-            byte functionCode = FunctionCode;
-            Int16 startAddress = StartAddress;
-            Int16 registerValues = RegisterValues;
-
             MemoryStream ms = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(ms);
-            writer.Write(IPAddress.HostToNetworkOrder(transactionID));
-            writer.Write(IPAddress.HostToNetworkOrder(protocalID));
-            writer.Write(IPAddress.HostToNetworkOrder(length));
-            writer.Write(unitID);
-            writer.Write(functionCode);
-            writer.Write(IPAddress.HostToNetworkOrder(startAddress));
-            writer.Write(IPAddress.HostToNetworkOrder(registerValues));
+            writer.Write(IPAddress.HostToNetworkOrder(TransactionID));
+            writer.Write(IPAddress.HostToNetworkOrder(ProtocalID));
+            writer.Write(IPAddress.HostToNetworkOrder(Length));
+            writer.Write(UnitID);
+            writer.Write(FunctionCode);
+            writer.Write(IPAddress.HostToNetworkOrder(StartAddress));
+            writer.Write(IPAddress.HostToNetworkOrder(RegisterValues));
             writer.Flush();
             return ms.ToArray();
         }

@@ -68,8 +68,7 @@ namespace TelvaDex.ModbusRTU
         /// </summary>
         public byte[] StringToByteArray(String value)
         {
-            String input = value;  
-            String[] sKeys = input.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);  
+            String[] sKeys = value.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);  
             byte[] keys = new byte[sKeys.Length];
 
             for (int i = 0; i < sKeys.Length; i++)  
@@ -79,8 +78,7 @@ namespace TelvaDex.ModbusRTU
 
         public String ByteArrayToString(byte[] ba)  
         {  
-            String hex = BitConverter.ToString(ba);  
-            return hex;  
+            return BitConverter.ToString(ba);  
         }
 
         ComboBox _commPortComboBox = new ComboBox();
