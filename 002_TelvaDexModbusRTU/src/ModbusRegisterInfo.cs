@@ -130,7 +130,7 @@ namespace TelvaDex.ModbusRTU
             UInt16,
             Int32,
             /// <summary>
-            /// The converter has no branch for this type, so reads of it return double.MinValue.
+            /// TcpByteValueConverter has no branch for this type, so its reads return double.MinValue.
             /// </summary>
             Int32Swapped,
             UInt32,
@@ -145,7 +145,7 @@ namespace TelvaDex.ModbusRTU
         }
 
         /// <summary>
-        /// getFunctionCode maps Coil to function code 2. The write members map to code 3 when used
+        /// getFunctionCode maps Coil to function code 1. The write members map to code 3 when used
         /// for reads.
         /// </summary>
         public enum ModbusRegisterType
